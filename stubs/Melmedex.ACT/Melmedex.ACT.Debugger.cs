@@ -160,6 +160,7 @@ namespace Melmedex.ACT.Debugger
         private static bool _traced;
 
         private readonly object _lock = new object();
+        private readonly object _transition = new object();
         private readonly ConcurrentQueue<Task> _queue = new ConcurrentQueue<Task>();
         private readonly TracebackDelegate _trace;
         private int _tracedThreads;
@@ -284,17 +285,21 @@ namespace Melmedex.ACT.Debugger
             SetState(DebugState.Running, DebugState.Paused);
         }
 
+        // One change at a time, its event included, so that the events come in the order of the changes.
         private bool SetState(DebugState state, params DebugState[] from)
         {
-            lock (_lock)
+            lock (_transition)
             {
-                if (!from.Contains(State))
-                    return false;
-                State = state;
-                Monitor.PulseAll(_lock);
+                lock (_lock)
+                {
+                    if (!from.Contains(State))
+                        return false;
+                    State = state;
+                    Monitor.PulseAll(_lock);
+                }
+                StateChanged?.Invoke(this, new StateChangedEventArgs(state));
+                return true;
             }
-            StateChanged?.Invoke(this, new StateChangedEventArgs(state));
-            return true;
         }
 
         private void RunQueued()
