@@ -10,13 +10,10 @@ namespace Melmedex.ACT.Core
 {
     public class ScriptModule
     {
-        public ScriptModule(string name, ScriptScope scope)
+        public ScriptModule(ScriptScope scope)
         {
-            Name = name;
             Scope = scope;
         }
-
-        public string Name { get; }
 
         public ScriptScope Scope { get; }
     }
@@ -39,7 +36,7 @@ namespace Melmedex.ACT.Core
             }
             _engine.SetSearchPaths(paths);
 
-            var module = new ScriptModule(name, _engine.CreateScope());
+            var module = new ScriptModule(_engine.CreateScope());
             _modules[name] = module;
             return module.Scope;
         }
