@@ -341,11 +341,12 @@ namespace Melmedex.ACT.Debugger
 
         private void Pause(TraceBackFrame frame, ISourceFile file, int line, int depth)
         {
-            if (!SetState(DebugState.Paused, DebugState.Running))
-                return;
+            // The frame is set before Paused is announced, so a step asked for from that event is kept.
             _step = StepMode.None;
             _stepDepth = depth;
             SelectedFrame = new StackFrame(file, line, frame);
+            if (!SetState(DebugState.Paused, DebugState.Running))
+                return;
             SelectedStackFrameChanged?.Invoke(this, EventArgs.Empty);
             foreach (var watch in Watches.Items)
                 OperationExecutor.Evaluate(watch, frame);
