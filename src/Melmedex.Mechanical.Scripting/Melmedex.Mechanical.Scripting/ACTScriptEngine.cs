@@ -85,9 +85,8 @@ namespace Melmedex.Mechanical.Scripting
                     //  Runs the script.
                     var scriptResult = scope.Engine.Execute(generatedPythonString, scope);
 
-                    PythonExpression currentExpression = expression;
                     // Generates output from ACT and attaches it then returns it as the result.
-                    currentExpression.Result = storeResultAndOutput(stdOutReader, scriptResult);
+                    expression.Result = storeResultAndOutput(stdOutReader, scriptResult);
                 }
             }
             catch (Exception e)
@@ -134,8 +133,6 @@ namespace Melmedex.Mechanical.Scripting
 
         PythonResult ExecuteSourceAndGetStdOut(ScriptSource source, ScriptScope scope)
         {
-            PythonResult result = null;
-
             ScriptIO streams = source.Engine.Runtime.IO;
 
             Stream currentOutputStream = streams.OutputStream;
@@ -153,8 +150,7 @@ namespace Melmedex.Mechanical.Scripting
                     var scriptResult = source.Execute(scope);
 
                     // Generates output from ACT and attaches it then returns it as the result.
-                    result = storeResultAndOutput(stdOutReader, scriptResult);
-                    return result;
+                    return storeResultAndOutput(stdOutReader, scriptResult);
                 }
                 finally
                 {
@@ -177,7 +173,6 @@ namespace Melmedex.Mechanical.Scripting
         /// <param name="scope">The scope to execute the code within.</param>
         PythonResult ExecuteCodeAsFileInner(string code, ScriptScope scope)
         {
-            PythonResult result = null;
             string file = ApplicationConfiguration.DefaultConfiguration.GetTempFileName(false);
             try
             {
@@ -186,8 +181,7 @@ namespace Melmedex.Mechanical.Scripting
                 try
                 {
                     ScriptSource source = scope.Engine.CreateScriptSourceFromFile(file);
-                    result = ExecuteSourceAndGetStdOut(source, scope);
-                    return result;
+                    return ExecuteSourceAndGetStdOut(source, scope);
                 }
                 catch (Exception e)
                 {
@@ -197,8 +191,7 @@ namespace Melmedex.Mechanical.Scripting
                     {
                         return new PythonResult(new Exception(e.Message + ":line " + lineNumber.ToString(), e));
                     }
-                    result = new PythonResult(e);
-                    return result;
+                    return new PythonResult(e);
                 }
             }
             finally
@@ -221,9 +214,7 @@ namespace Melmedex.Mechanical.Scripting
                 e = e.InnerException;
             }
 
-            TextLogFormatter formatter = new TextLogFormatter();
-            string output = formatter.FormatError(stuff, debugstuff);
-            return output;
+            return new TextLogFormatter().FormatError(stuff, debugstuff);
         }
 
         public void CreateScope(string scopeName, bool isEmpty, bool? debugMode)
@@ -377,8 +368,7 @@ namespace Melmedex.Mechanical.Scripting
             IDictionary<string, object> rets)
         {
             ConsoleWarnings.ClearWarnings();
-            var res = ExecuteCodeAsFileInner(code, GetScope(scopeName));
-            var result = ConvertPythonResult(res);
+            var result = ConvertPythonResult(ExecuteCodeAsFileInner(code, GetScope(scopeName)));
             result.WarningSet = GetWarnings();
             return result;
         }
@@ -404,14 +394,12 @@ namespace Melmedex.Mechanical.Scripting
 
         public object GetScopeVariable(string scopeName, string key)
         {
-            ScriptScope scope = GetScope(scopeName);
-            return scope?.GetVariable(key);
+            return GetScope(scopeName)?.GetVariable(key);
         }
 
         public bool RemoveScopeVariable(string scopeName, string key)
         {
-            ScriptScope scope = GetScope(scopeName);
-            return scope?.RemoveVariable(key) ?? false;
+            return GetScope(scopeName)?.RemoveVariable(key) ?? false;
         }
 
         #endregion External Variables

@@ -183,7 +183,7 @@ namespace Melmedex.Mechanical.Scripting
         private static void OnSelectedStackFrameChanged(object sender, EventArgs e)
         {
             Melmedex.ACT.Debugger.StackFrame selectedFrame = _debuggerEngine.SelectedFrame;
-            if ((object)selectedFrame != null)
+            if (selectedFrame != null)
             {
                 var messageData = new Dictionary<string, string>()
                 {

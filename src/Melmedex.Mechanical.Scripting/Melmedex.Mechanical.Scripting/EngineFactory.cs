@@ -41,8 +41,7 @@ namespace Melmedex.Mechanical.Scripting
         {
             var t = GetCPythonEngineType();
             if (t == null) return null;
-            var inst = t.GetMethod("GetInstance").Invoke(null, null);
-            return (IEngine)inst;
+            return (IEngine)t.GetMethod("GetInstance").Invoke(null, null);
         }
 
         private static Type GetCPythonEngineType()
@@ -72,8 +71,7 @@ namespace Melmedex.Mechanical.Scripting
             var t = GetCPythonEngineType();
             if (t != null)
             {
-                var init = t.GetMethod("Initialize");
-                init.Invoke(null, new object[] { scriptingContext });
+                t.GetMethod("Initialize").Invoke(null, new object[] { scriptingContext });
             }
         }
         public static void ShutdownEngines()
