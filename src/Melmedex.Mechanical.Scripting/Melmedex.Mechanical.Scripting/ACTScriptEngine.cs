@@ -115,13 +115,13 @@ namespace Melmedex.Mechanical.Scripting
             int pos = stackTrace.IndexOf("unnamed");
             if (pos == -1)
                 return -1;
-            int newlinepos = stackTrace.IndexOf("in", pos);
-            if (newlinepos == -1)
+            int inPos = stackTrace.IndexOf("in", pos);
+            if (inPos == -1)
                 return -1;
-            var posnewLine = stackTrace.IndexOf('\n', newlinepos);
-            if (posnewLine == -1)
+            var newlinePos = stackTrace.IndexOf('\n', inPos);
+            if (newlinePos == -1)
                 return -1;
-            string str = stackTrace.Substring(newlinepos, posnewLine - newlinepos);
+            string str = stackTrace.Substring(inPos, newlinePos - inPos);
 
             string[] strs = str.Split(' ');
             if (strs.Length == 0)
@@ -203,18 +203,18 @@ namespace Melmedex.Mechanical.Scripting
 
         private string getFormattedError(Exception e)
         {
-            var stuff = "";
-            var debugstuff = "";
+            var messages = "";
+            var details = "";
 
             while (e != null)
             {
-                debugstuff += e.GetType().Name + Environment.NewLine + e.StackTrace + Environment.NewLine;
-                stuff += e.Message + Environment.NewLine;
+                details += e.GetType().Name + Environment.NewLine + e.StackTrace + Environment.NewLine;
+                messages += e.Message + Environment.NewLine;
 
                 e = e.InnerException;
             }
 
-            return new TextLogFormatter().FormatError(stuff, debugstuff);
+            return new TextLogFormatter().FormatError(messages, details);
         }
 
         public void CreateScope(string scopeName, bool isEmpty, bool? debugMode)

@@ -50,8 +50,8 @@ namespace Melmedex.Mechanical.Scripting
                 return null;
             try
             {
-                var name = new FileInfo(Assembly.GetExecutingAssembly().Location);
-                var location = Path.Combine(name.DirectoryName, "Melmedex.Mechanical.CPython.dll");
+                var assemblyFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                var location = Path.Combine(assemblyFile.DirectoryName, "Melmedex.Mechanical.CPython.dll");
 
                 var asm = Assembly.LoadFrom(location);
 
